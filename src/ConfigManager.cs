@@ -164,3 +164,25 @@ sealed class ConfigManager(Store store, string exe, string? dataOverride = null)
         }
     }
 }
+
+/// <summary>
+/// An agent whose configuration file AgentGate can change: Hooks means the file takes AgentGate's
+/// hook entries, Mcp that its "mcpServers" object lists stdio MCP servers to wrap.
+/// </summary>
+sealed record AgentConfig(string Id,string Name,string Path,bool Hooks,bool Mcp)
+{
+    internal static AgentConfig[] Discover(string? home)
+    {
+        home??=Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        string At(params string[] parts)=>System.IO.Path.Combine([home,..parts]);
+        return[new("claude","Claude Code",At(".claude","settings.json"),true,false),
+            new("codex","Codex CLI",At(".codex","hooks.json"),true,false),
+            new("gemini","Gemini CLI",At(".gemini","settings.json"),true,true),
+            new("claude-desktop","Claude Desktop",At("AppData","Roaming","Claude","claude_desktop_config.json"),false,true)];
+    }
+}
+/// <summary>
+/// What Apply records for a configuration it changed: the file's bytes before (null when it did
+/// not exist), the hash of what it wrote, and the binary and data folder its entries name.
+/// </summary>
+sealed record ConfigBackup(string Path,byte[]? Original,string AppliedHash,string Exe,string? Data,AgentConfig Agent);
