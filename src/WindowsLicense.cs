@@ -9,7 +9,7 @@ internal static class WindowsLicense
 {
     internal const string Product = "agentgate-windows";
     internal const string BuyUrl = "https://vendor.example/licensing/checkout.php?product=" + Product;
-    private const string BaseUrl = "https://vendor.example/agentgate-windows/";
+    private static readonly string BaseUrl = Environment.GetEnvironmentVariable("AGENTGATE_LICENSE_URL") ?? "https://vendor.example/agentgate-windows/";
     private const string RegistryPath = @"Software\Syvalix Software\AgentGate Windows";
     private const string PublicKey = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEMLpJF8gy8oy9z0mJ3F+h9AoeisxTB9QjpgEkn6g0/cZUCLX2ktU7WhTdaAxhNUWodbJoJwk7xkbxIj/YUufpwA==";
     /// <summary>

@@ -66,7 +66,7 @@ internal sealed class Dashboard : Form
             finally { activate.Enabled = true; }
         };
         licenses.Controls.Add(activate);
-        AddButton(licenses, "Buy a Windows license", () => Process.Start(new ProcessStartInfo("https://licensing.example/checkout.php?product=agentgate-windows") { UseShellExecute = true }));
+        AddButton(licenses, "Buy a Windows license", () => Process.Start(new ProcessStartInfo(WindowsLicense.BuyUrl) { UseShellExecute = true }));
         licenses.Controls.Add(new Label { AutoSize = true, MaximumSize = new(580, 0), Text = "Three-day trial. An activated PC can work offline for up to three days between license checks. If the trial or license check expires, protected tool calls are blocked. Unprotect and file recovery remain available." });
         var licensePage = new TabPage("License");
         licensePage.Controls.Add(licenses);
