@@ -106,7 +106,7 @@ sealed class ConfigManager(Store store, string exe, string? dataOverride = null)
                     if(!string.Equals(original,binary,StringComparison.OrdinalIgnoreCase)||argv.Count<=prefix.Length||!argv.Take(prefix.Length).SequenceEqual(prefix))continue;
                     server["command"]=argv[prefix.Length];argv.RemoveRange(0,prefix.Length+1);
                 }
-                server["args"]=new JsonArray(argv.Select(s=>(JsonNode?)JsonValue.Create(s)).ToArray());
+                server["args"]=new JsonArray(argv.Select(s=>JsonValue.Create(s)).ToArray());
             }
         }
         return !JsonNode.DeepEquals(before,config);
