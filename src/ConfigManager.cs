@@ -160,7 +160,7 @@ sealed class ConfigManager(Store store, string exe, string? dataOverride = null)
             var b=JsonSerializer.Deserialize<ConfigBackup>(File.ReadAllBytes(file))!;
             // The path stored in the backup takes priority, so every recorded file is reverted
             // wherever the agent now points.
-            var saved=b.Agent with{Path=b.Path}; Apply(saved,false);
+            Apply(b.Agent with{Path=b.Path},false);
         }
     }
 }
