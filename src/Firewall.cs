@@ -23,7 +23,7 @@ internal static class Firewall
             Path.IsPathRooted(path) && !Path.IsPathFullyQualified(path))
             throw new IOException("The tool did not provide an unambiguous file path.");
         var resolved = Path.GetFullPath(path, cwd);
-        // Called for its checks on the resolved path; the return value is discarded.
+        // Throws unless the resolved path passes the local path checks.
         Store.LocalPath(resolved);
         return resolved;
     }
