@@ -101,9 +101,12 @@ public class JobTests
         var result = s.Run(string.Join("\n", messages) + "\n", "mcp", "claude", "files", "--", "python3", server, seen);
         Assert.Equal(0, result.Code);
         var replies = result.Out.Split(['\n'], StringSplitOptions.RemoveEmptyEntries).Select(l => JsonNode.Parse(l)!).ToArray();
-        Assert.Equal("""{"jsonrpc":"2.0","id":1,"result":{}}""", replies[0].ToJsonString());
-        Assert.Equal(-32001, (int)replies[1]["error"]!["code"]!);
-        Assert.Equal([3, 4], replies[2].AsArray().Select(r => (int)r!["id"]!));
+        // The server's reply and AgentGate's own answers come from two tasks, so only the latter keep their order.
+        const string served = """{"jsonrpc":"2.0","id":1,"result":{}}""";
+        Assert.Single(replies, r => r.ToJsonString() == served);
+        var own = replies.Where(r => r.ToJsonString() != served).ToArray();
+        Assert.Equal(-32001, (int)own[0]["error"]!["code"]!);
+        Assert.Equal([3, 4], own[1].AsArray().Select(r => (int)r!["id"]!));
         Assert.Equal(messages[0] + "\n", File.ReadAllText(seen));
         Assert.Equal(["files / delete", "files / delete"], s.Log.Select(l => (string)JsonNode.Parse(l)!["Tool"]!));
     }
